@@ -1,0 +1,6 @@
+namespace MBOXtractor.Compressors
+{
+    internal class PngOut : Compressor
+    {
+    }
+}

@@ -1,0 +1,97 @@
+// Stand-in for the task-dialog library (Microsoft.WindowsAPICodePack.Dialogs), which is not served
+// here. Task dialogs are a Windows system dialog that this stand-in does not provide:
+// IsPlatformSupported is false, so callers take their MessageBox branch, and Show throws.
+using System;
+using System.Collections.Generic;
+
+namespace Microsoft.WindowsAPICodePack.Dialogs
+{
+    public enum TaskDialogStandardIcon
+    {
+        None,
+        Warning,
+        Error,
+        Information,
+        Shield
+    }
+
+    public enum TaskDialogResult
+    {
+        None,
+        Ok,
+        Yes,
+        No,
+        Cancel,
+        Close,
+        CustomButtonClicked
+    }
+
+    public class TaskDialogButton
+    {
+        private string name;
+        private string text;
+
+        public TaskDialogButton(string name, string text)
+        {
+            this.name = name;
+            this.text = text;
+        }
+
+        /// <summary>
+        /// The dialog is never shown here, so a button is never clicked and no handler is kept.
+        /// </summary>
+        public event EventHandler Click
+        {
+            add { }
+            remove { }
+        }
+
+        public string Name
+        {
+            get { return name; }
+        }
+
+        public string Text
+        {
+            get { return text; }
+        }
+    }
+
+    public class TaskDialog
+    {
+        private List<TaskDialogButton> controls = new List<TaskDialogButton>();
+
+        public static bool IsPlatformSupported
+        {
+            get { return false; }
+        }
+
+        public string Caption { get; set; }
+
+        public string InstructionText { get; set; }
+
+        public string Text { get; set; }
+
+        public TaskDialogStandardIcon Icon { get; set; }
+
+        public bool Cancelable { get; set; }
+
+        public bool DetailsExpanded { get; set; }
+
+        public string DetailsCollapsedLabel { get; set; }
+
+        public string DetailsExpandedLabel { get; set; }
+
+        public string DetailsExpandedText { get; set; }
+
+        public List<TaskDialogButton> Controls
+        {
+            get { return controls; }
+        }
+
+        public TaskDialogResult Show()
+        {
+            throw new PlatformNotSupportedException("Task dialogs are not available here.");
+        }
+    }
+}
