@@ -402,7 +402,7 @@ namespace DirectoryTools
                             ResourceStrings.Get(4123), 993, strMailUserName,
                             strMailPassword);
                     var baseName = string.Empty;
-                    var separatorIndex = path.LastIndexOf('\\');
+                    var separatorIndex = path.LastIndexOf(Path.DirectorySeparatorChar);
                     if (separatorIndex != -1)
                     {
                         baseName = path.Substring(separatorIndex + 1);
@@ -434,7 +434,7 @@ namespace DirectoryTools
                             // path and joined to OutputDir with the separator from 6202. Existence
                             // is re-checked for every file. A failed create is swallowed, so the
                             // append may target a folder that does not exist.
-                            var slashIndex = rootPath.ToString().LastIndexOf('\\');
+                            var slashIndex = rootPath.ToString().LastIndexOf(Path.DirectorySeparatorChar);
                             if (slashIndex != -1)
                             {
                                 rootName = rootPath.ToString().Substring(slashIndex + 1);
@@ -454,17 +454,17 @@ namespace DirectoryTools
                             // This strips the root and its separator. For example, root "C:\a" has
                             // length 4, so "C:\a\x\y\m.eml" becomes "x\y\m.eml".
                             var relativePath = messageFiles[fileIndex].ToString().Substring(rootLength + 1);
-                            slashIndex = rootPath.ToString().LastIndexOf('\\');
+                            slashIndex = rootPath.ToString().LastIndexOf(Path.DirectorySeparatorChar);
                             if (slashIndex != -1)
                             {
-                                // Each segment before a backslash becomes one nested server
+                                // Each segment before a separator becomes one nested server
                                 // folder, created if absent, and is then cut off the relative
                                 // path. For example, "x\y\m.eml" adds "x", then "y", and leaves
                                 // "m.eml". The loop condition is re-evaluated against
                                 // relativePath, not rootPath.
                                 while (slashIndex != -1)
                                 {
-                                    slashIndex = relativePath.IndexOf('\\');
+                                    slashIndex = relativePath.IndexOf(Path.DirectorySeparatorChar);
                                     if (slashIndex == -1)
                                     {
                                         break;
@@ -492,7 +492,7 @@ namespace DirectoryTools
                             // makes the first file count as 1. A directory met again after another
                             // one starts over at 1.
                             var currentFolder = string.Empty;
-                            var lastSlash = messageFiles[fileIndex].ToString().LastIndexOf('\\');
+                            var lastSlash = messageFiles[fileIndex].ToString().LastIndexOf(Path.DirectorySeparatorChar);
                             if (lastSlash != -1)
                             {
                                 currentFolder = messageFiles[fileIndex].ToString().Substring(0, lastSlash);
@@ -509,7 +509,7 @@ namespace DirectoryTools
                             }
                             else
                             {
-                                // This is reached only for a file path with no backslash, where
+                                // This is reached only for a file path with no separator, where
                                 // the loop index stands in for the count.
                                 countInFolder = fileIndex;
                             }
@@ -595,7 +595,7 @@ namespace DirectoryTools
                             ResourceStrings.Get(4123), 993, strMailUserName,
                             strMailPassword);
                     var baseName = string.Empty;
-                    var separatorIndex = path.LastIndexOf('\\');
+                    var separatorIndex = path.LastIndexOf(Path.DirectorySeparatorChar);
                     if (separatorIndex != -1)
                     {
                         baseName = path.Substring(separatorIndex + 1);
