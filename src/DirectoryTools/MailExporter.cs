@@ -1035,7 +1035,7 @@ namespace DirectoryTools
         /// With OverwriteFiles set, this passes without looking at OutputDir. Otherwise an empty
         /// path fails, and a missing directory is left to the user's answer.
         /// </summary>
-        protected bool ValidateOutput()
+        internal bool ValidateOutput()
         {
             if (!OverwriteFiles)
             {
