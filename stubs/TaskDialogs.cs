@@ -10,31 +10,18 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
     {
         None,
         Warning,
-        Error,
-        Information,
-        Shield
+        Error
     }
 
     public enum TaskDialogResult
     {
-        None,
-        Ok,
-        Yes,
-        No,
-        Cancel,
-        Close,
-        CustomButtonClicked
+        None
     }
 
     public class TaskDialogButton
     {
-        private string name;
-        private string text;
-
         public TaskDialogButton(string name, string text)
         {
-            this.name = name;
-            this.text = text;
         }
 
         /// <summary>
@@ -44,16 +31,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         {
             add { }
             remove { }
-        }
-
-        public string Name
-        {
-            get { return name; }
-        }
-
-        public string Text
-        {
-            get { return text; }
         }
     }
 

@@ -41,10 +41,10 @@ namespace MBOXtractor
             exporter.DirectoryFound += (sender, e) => { };
             // Events after Start come from worker threads.
             exporter.ProgressChanged += (sender, e) => BeginInvoke((Action)(() => ShowProgress(e)));
-            exporter.Started += (sender, e) => BeginInvoke((Action)(() => status.Text = "Uploading..."));
+            exporter.Started += (sender, e) => BeginInvoke((Action)(() => SetRunning(true, "Uploading...")));
             exporter.FileFailed += (sender, e) => BeginInvoke((Action)(() => status.Text = "Failed: " + e.FileName));
-            exporter.Aborted += (sender, e) => BeginInvoke((Action)(() => SetRunning(false, "Stopped.")));
-            exporter.Completed += (sender, e) => BeginInvoke((Action)(() => SetRunning(false, status.Text)));
+            exporter.Aborted += (sender, e) => BeginInvoke((Action)(() => status.Text = "Stopped."));
+            exporter.Completed += (sender, e) => BeginInvoke((Action)(() => SetRunning(false, exporter.StopRequested ? "Stopped." : "Done.")));
 
             queue.Dock = DockStyle.Fill;
             queue.SelectionMode = SelectionMode.MultiExtended;
