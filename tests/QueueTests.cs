@@ -46,6 +46,9 @@ namespace MailImporter.Tests
             Assert.Equal(new[] { first, folder, second }, added);
             Assert.Equal(3, exporter.QueuedCount);
             Assert.Equal(1, directoriesFound);
+            var unwatched = new MailExporter();
+            unwatched.AddPaths(new[] { folder });
+            Assert.Equal(1, unwatched.QueuedCount);
         }
 
         [Fact]

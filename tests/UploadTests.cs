@@ -33,7 +33,6 @@ namespace MailImporter.Tests
             exporter.strMailUserName = UserName;
             exporter.strMailPassword = Password;
             exporter.OutputDir = "INBOX";
-            exporter.DirectoryFound += (sender, e) => { };
             exporter.ProgressChanged += (sender, e) =>
             {
                 lock (progress)

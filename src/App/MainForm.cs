@@ -38,7 +38,6 @@ namespace MBOXtractor
             exporter.LimitResults = true;
             exporter.FileAdded += (sender, e) => queue.Items.Add(e.FileName);
             exporter.FileRemoved += (sender, e) => queue.Items.Remove(e.FileName);
-            exporter.DirectoryFound += (sender, e) => { };
             // Events after Start come from worker threads.
             exporter.ProgressChanged += (sender, e) => BeginInvoke((Action)(() => ShowProgress(e)));
             exporter.Started += (sender, e) => BeginInvoke((Action)(() => SetRunning(true, "Uploading...")));

@@ -219,7 +219,7 @@ namespace DirectoryTools
                 {
                     // This is raised before the directory is queued. Its contents are only scanned
                     // later, during export.
-                    directoryFound(this, new EventArgs());
+                    directoryFound?.Invoke(this, new EventArgs());
                     files.Add(path);
                     OnFileAdded(path);
                 }
