@@ -131,11 +131,13 @@ namespace MailImporter.Tests
             Assert.Equal(0, CountOnServer("INBOX" + ResourceStrings.Get(6202) + folderName));
         }
 
-        [Fact]
-        public void CancelExportAbortsAThreadedRun()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CancelExportAbortsARun(bool useThreads)
         {
             var aborted = new ManualResetEventSlim();
-            exporter.UseThreads = true;
+            exporter.UseThreads = useThreads;
             exporter.AddPaths(new[] { dir });
             exporter.Started += (sender, e) => exporter.CancelExport();
             exporter.Aborted += (sender, e) => aborted.Set();

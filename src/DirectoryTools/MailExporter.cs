@@ -531,10 +531,10 @@ namespace DirectoryTools
                                 try
                                 {
                                     // A break here leaves the whole file loop, not just this
-                                    // message. Once StopRequested is set, or a trial run reaches
-                                    // the 11th file in one folder, the rest of the tree is
-                                    // skipped.
-                                    if (StopRequested)
+                                    // message. Once StopRequested is set or the export is
+                                    // cancelled, or a trial run reaches the 11th file in one
+                                    // folder, the rest of the tree is skipped.
+                                    if (StopRequested || token.IsCancellationRequested)
                                     {
                                         break;
                                     }
@@ -922,6 +922,7 @@ namespace DirectoryTools
                 {
                     foreach (var path in files)
                     {
+                        token.ThrowIfCancellationRequested();
                         if (!ExportPath(OutputDir, path, token))
                         {
                             OnFileFailed(path);
