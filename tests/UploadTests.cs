@@ -131,6 +131,31 @@ namespace MailImporter.Tests
             Assert.Equal(0, CountOnServer("INBOX" + ResourceStrings.Get(6202) + folderName));
         }
 
+        [Fact]
+        public void AFailedUploadRaisesFileFailed()
+        {
+            var folder = Path.Combine(dir, "box");
+            WriteMessage(Path.Combine(folder, ResourceStrings.Get(5914) + ResourceStrings.Get(6558)));
+            var single = WriteMessage(Path.Combine(dir, "single" + ResourceStrings.Get(1246)));
+            var failed = new List<string>();
+            var bothFailed = new ManualResetEventSlim();
+            exporter.strMailPassword = "wrong-password";
+            exporter.FileFailed += (sender, e) =>
+            {
+                failed.Add(e.FileName);
+                if (failed.Count == 2)
+                {
+                    bothFailed.Set();
+                }
+            };
+            exporter.AddPaths(new[] { folder, single });
+
+            exporter.Start();
+
+            Assert.True(bothFailed.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(new[] { folder, single }, failed);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

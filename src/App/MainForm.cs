@@ -24,6 +24,7 @@ namespace MBOXtractor
         private Button stopButton = new Button();
         private ProgressBar progress = new ProgressBar();
         private Label status = new Label();
+        private int failures;
 
         public MainForm()
         {
@@ -41,9 +42,13 @@ namespace MBOXtractor
             // Events after Start come from worker threads.
             exporter.ProgressChanged += (sender, e) => BeginInvoke((Action)(() => ShowProgress(e)));
             exporter.Started += (sender, e) => BeginInvoke((Action)(() => SetRunning(true, "Uploading...")));
-            exporter.FileFailed += (sender, e) => BeginInvoke((Action)(() => status.Text = "Failed: " + e.FileName));
+            exporter.FileFailed += (sender, e) => BeginInvoke((Action)(() =>
+            {
+                failures++;
+                status.Text = "Failed: " + e.FileName;
+            }));
             exporter.Aborted += (sender, e) => BeginInvoke((Action)(() => status.Text = "Stopped."));
-            exporter.Completed += (sender, e) => BeginInvoke((Action)(() => SetRunning(false, exporter.StopRequested ? "Stopped." : "Done.")));
+            exporter.Completed += (sender, e) => BeginInvoke((Action)(() => SetRunning(false, exporter.StopRequested ? "Stopped." : failures > 0 ? failures + " failed." : "Done.")));
 
             queue.Dock = DockStyle.Fill;
             queue.SelectionMode = SelectionMode.MultiExtended;
@@ -143,6 +148,7 @@ namespace MBOXtractor
             }
 
             progress.Value = 0;
+            failures = 0;
             exporter.Start();
             SetRunning(true, status.Text);
         }

@@ -378,9 +378,9 @@ namespace DirectoryTools
         /// Imports one queued path and always ends with a progress event at 100. A directory is
         /// scanned recursively, its tree is recreated under OutputDir on the server, and each
         /// message file is appended to its matching folder. A single file is appended to
-        /// targetFolder. The method returns false only when an exception escapes the outer try, for
-        /// example when File.GetAttributes fails on a path that no longer exists. Failures on
-        /// single messages or folders are swallowed and never change the result.
+        /// targetFolder. The method returns false when an append fails or an exception escapes the
+        /// outer try, for example when File.GetAttributes fails on a path that no longer exists.
+        /// Failures on folders are swallowed and never change the result.
         /// </summary>
         private bool ExportPath(string targetFolder,
             string path, CancellationToken token)
@@ -550,6 +550,7 @@ namespace DirectoryTools
                                     }
                                     catch
                                     {
+                                        succeeded = false;
                                     }
                                 }
                                 catch
@@ -633,6 +634,7 @@ namespace DirectoryTools
                             }
                             catch
                             {
+                                succeeded = false;
                             }
 
                             processed++;
