@@ -1,6 +1,6 @@
 // Stand-in for the task-dialog library (Microsoft.WindowsAPICodePack.Dialogs), which is not served
 // here. Task dialogs are a Windows system dialog that this stand-in does not provide:
-// IsPlatformSupported is false, so callers take their MessageBox branch, and Show throws.
+// IsPlatformSupported is false, so callers take their MessageBox branch, and Show and Close throw.
 using System;
 using System.Collections.Generic;
 
@@ -31,6 +31,14 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         {
             add { }
             remove { }
+        }
+
+        /// <summary>
+        /// No dialog is ever shown here, so no dialog hosts a button.
+        /// </summary>
+        public object HostingDialog
+        {
+            get { return null; }
         }
     }
 
@@ -67,6 +75,11 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         }
 
         public TaskDialogResult Show()
+        {
+            throw new PlatformNotSupportedException("Task dialogs are not available here.");
+        }
+
+        public void Close()
         {
             throw new PlatformNotSupportedException("Task dialogs are not available here.");
         }

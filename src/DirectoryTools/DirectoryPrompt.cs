@@ -86,12 +86,17 @@ namespace DirectoryTools
                 ResourceStrings.GetString(11574),
                 ResourceStrings.GetString(11599));
 
-            // Stays false unless Yes is clicked and creation succeeds. The click handler runs
-            // while Show blocks, so answer is only read after Show returns.
+            // Stays false unless Yes is clicked and creation succeeds. The click handlers run
+            // while Show blocks and close the dialog, so answer is only read after Show returns.
             bool answer = false;
             yes.Click += delegate(object sda, EventArgs asdas)
             {
                 answer = CreateDirectory(directoryPath);
+                ((TaskDialog)((TaskDialogButton)sda).HostingDialog).Close();
+            };
+            no.Click += delegate(object sda, EventArgs asdas)
+            {
+                ((TaskDialog)((TaskDialogButton)sda).HostingDialog).Close();
             };
 
             // Create a task dialog, add the buttons, set the texts and show it as a dialog
