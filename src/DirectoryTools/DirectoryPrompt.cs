@@ -34,7 +34,7 @@ namespace DirectoryTools
             // since there is no collapsible details pane.
             if (!TaskDialog.IsPlatformSupported)
             {
-                DialogResult result = MessageBox.Show(string.Format(ResourceStrings.GetString(11197), message, exception), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(string.Format(ResourceStrings.GetString(11197), message, exception), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
@@ -50,7 +50,7 @@ namespace DirectoryTools
             // The exception text, including the stack trace, stays hidden until the user expands
             // the details.
             dialog.DetailsExpandedText = exception.ToString();
-            Microsoft.WindowsAPICodePack.Dialogs.TaskDialogResult dialogResult = dialog.Show();
+            dialog.Show();
         }
 
         public static bool ConfirmCreateDirectory(string directoryPath)
@@ -89,14 +89,14 @@ namespace DirectoryTools
             // Stays false unless Yes is clicked and creation succeeds. The click handlers run
             // while Show blocks and close the dialog, so answer is only read after Show returns.
             bool answer = false;
-            yes.Click += delegate(object sda, EventArgs asdas)
+            yes.Click += delegate(object sender, EventArgs e)
             {
                 answer = CreateDirectory(directoryPath);
-                ((TaskDialog)((TaskDialogButton)sda).HostingDialog).Close();
+                ((TaskDialog)((TaskDialogButton)sender).HostingDialog).Close();
             };
-            no.Click += delegate(object sda, EventArgs asdas)
+            no.Click += delegate(object sender, EventArgs e)
             {
-                ((TaskDialog)((TaskDialogButton)sda).HostingDialog).Close();
+                ((TaskDialog)((TaskDialogButton)sender).HostingDialog).Close();
             };
 
             // Create a task dialog, add the buttons, set the texts and show it as a dialog
@@ -109,7 +109,7 @@ namespace DirectoryTools
             d.Icon = Microsoft.WindowsAPICodePack.Dialogs.TaskDialogStandardIcon.Warning;
             // Closing or cancelling the dialog leaves answer false, the same result as No.
             d.Cancelable = true;
-            Microsoft.WindowsAPICodePack.Dialogs.TaskDialogResult result = d.Show();
+            d.Show();
             return answer;
         }
     }
