@@ -173,11 +173,10 @@ namespace DirectoryTools
         /// </summary>
         public void AddPaths(string[] paths)
         {
-            string[] items = paths;
             var added = 0;
-            for (var index = 0; index < items.Length; index++)
+            for (var index = 0; index < paths.Length; index++)
             {
-                var path = items[index];
+                var path = paths[index];
                 if (!Directory.Exists(path))
                 {
                     var extension = Path.GetExtension(path).ToLower();
@@ -257,7 +256,7 @@ namespace DirectoryTools
 
             try
             {
-                if (message.Subject.ToString().Length > 0)
+                if (message.Subject.Length > 0)
                 {
                     subject = message.Subject;
                     subject.Trim();
@@ -289,8 +288,6 @@ namespace DirectoryTools
                 if (message.From.ToString().Length > 0)
                 {
                     sender = message.From.ToString();
-                    var trimmedSender =
-                        sender.Trim();
                     sender = sender.Replace(':', '_');
                     sender = sender.Replace('*', '_');
                     sender = sender.Replace('?', '_');
@@ -406,10 +403,10 @@ namespace DirectoryTools
                     if (separatorIndex != -1)
                     {
                         baseName = path.Substring(separatorIndex + 1);
-                        separatorIndex = baseName.ToString().LastIndexOf('.');
+                        separatorIndex = baseName.LastIndexOf('.');
                         if (separatorIndex != -1)
                         {
-                            baseName = baseName.ToString().Substring(0, separatorIndex);
+                            baseName = baseName.Substring(0, separatorIndex);
                         }
                     }
 
@@ -434,10 +431,10 @@ namespace DirectoryTools
                             // path and joined to OutputDir with the separator from 6202. Existence
                             // is re-checked for every file. A failed create is swallowed, so the
                             // append may target a folder that does not exist.
-                            var slashIndex = rootPath.ToString().LastIndexOf(Path.DirectorySeparatorChar);
+                            var slashIndex = rootPath.LastIndexOf(Path.DirectorySeparatorChar);
                             if (slashIndex != -1)
                             {
-                                rootName = rootPath.ToString().Substring(slashIndex + 1);
+                                rootName = rootPath.Substring(slashIndex + 1);
                                 try
                                 {
                                     folder = folder + ResourceStrings.Get(6202) + rootName;
@@ -453,8 +450,8 @@ namespace DirectoryTools
 
                             // This strips the root and its separator. For example, root "C:\a" has
                             // length 4, so "C:\a\x\y\m.eml" becomes "x\y\m.eml".
-                            var relativePath = messageFiles[fileIndex].ToString().Substring(rootLength + 1);
-                            slashIndex = rootPath.ToString().LastIndexOf(Path.DirectorySeparatorChar);
+                            var relativePath = messageFiles[fileIndex].Substring(rootLength + 1);
+                            slashIndex = rootPath.LastIndexOf(Path.DirectorySeparatorChar);
                             if (slashIndex != -1)
                             {
                                 // Each segment before a separator becomes one nested server
@@ -492,10 +489,10 @@ namespace DirectoryTools
                             // makes the first file count as 1. A directory met again after another
                             // one starts over at 1.
                             var currentFolder = string.Empty;
-                            var lastSlash = messageFiles[fileIndex].ToString().LastIndexOf(Path.DirectorySeparatorChar);
+                            var lastSlash = messageFiles[fileIndex].LastIndexOf(Path.DirectorySeparatorChar);
                             if (lastSlash != -1)
                             {
-                                currentFolder = messageFiles[fileIndex].ToString().Substring(0, lastSlash);
+                                currentFolder = messageFiles[fileIndex].Substring(0, lastSlash);
                                 if (currentFolder == lastFolder || lastFolder.Length == 0)
                                 {
                                     countInFolder++;
@@ -546,7 +543,7 @@ namespace DirectoryTools
 
                                     try
                                     {
-                                        var appendResult = client.AppendMessage(folder, mm);
+                                        client.AppendMessage(folder, mm);
                                     }
                                     catch
                                     {
@@ -600,10 +597,10 @@ namespace DirectoryTools
                     if (separatorIndex != -1)
                     {
                         baseName = path.Substring(separatorIndex + 1);
-                        separatorIndex = baseName.ToString().LastIndexOf('.');
+                        separatorIndex = baseName.LastIndexOf('.');
                         if (separatorIndex != -1)
                         {
-                            baseName = baseName.ToString().Substring(0, separatorIndex);
+                            baseName = baseName.Substring(0, separatorIndex);
                         }
                     }
 
@@ -711,19 +708,18 @@ namespace DirectoryTools
         {
             if (files.Contains(path))
             {
-                var removed = files.Remove(path);
+                files.Remove(path);
                 OnFileRemoved(path);
             }
         }
 
         public void RemoveFiles(string[] paths)
         {
-            string[] items = paths;
             for (var index = 0;
-                index < items.Length;
+                index < paths.Length;
                 index++)
             {
-                RemoveFile(items[index]);
+                RemoveFile(paths[index]);
             }
         }
 
@@ -859,17 +855,17 @@ namespace DirectoryTools
                 mes += ResourceStrings.Get(6738) + OutputDir.Trim();
 
                 var outputPath = OutputDir;
-                var res = MessageDialog.Show(mes, DefaultText);
+                MessageDialog.Show(mes, DefaultText);
                 if (LimitResults)
                 {
                     mes = ResourceStrings.Get(6872);
-                    var limitResult = MessageDialog.Show(mes, DefaultText);
+                    MessageDialog.Show(mes, DefaultText);
                 }
 
                 // The launch runs only for an output path that exists on the local disk.
                 if (Directory.Exists(outputPath))
                 {
-                    var process = System.Diagnostics.Process.Start(ResourceStrings.Get(7114), outputPath);
+                    System.Diagnostics.Process.Start(ResourceStrings.Get(7114), outputPath);
                 }
 
                 completed(this, new EventArgs());
@@ -969,7 +965,7 @@ namespace DirectoryTools
 
         private void ShowInvalidOutputDirectory()
         {
-            var result = MessageBox.Show(
+            MessageBox.Show(
                 ResourceStrings.Get(7259) + OutputDir +
                 ResourceStrings.Get(7296));
         }
@@ -1030,8 +1026,7 @@ namespace DirectoryTools
             ApplyLicense();
             cancellationSource = new CancellationTokenSource();
             var token = cancellationSource.Token;
-            var task =
-                Task.Factory.StartNew(() => { RunExport(token); }, token);
+            Task.Factory.StartNew(() => { RunExport(token); }, token);
         }
 
         /// <summary>
@@ -1044,7 +1039,7 @@ namespace DirectoryTools
             {
                 if (string.IsNullOrEmpty(OutputDir))
                 {
-                    var result = MessageBox.Show(
+                    MessageBox.Show(
                         ResourceStrings.Get(10013),
                         DefaultText, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
