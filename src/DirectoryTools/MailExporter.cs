@@ -72,7 +72,7 @@ namespace DirectoryTools
         private List<Compressor> compressors;
         private FolderEventHandler fileAdded;
         private FolderEventHandler fileSkipped;
-        private FileSizeChangedEventHandler errorOccurred;
+        private FileSizeChangedEventHandler fileSizeChanged;
         private FolderEventHandler fileFailed;
         private FolderEventHandler fileRemoved;
         private FolderEventHandler fileDeferred;
@@ -1112,28 +1112,28 @@ namespace DirectoryTools
             }
         }
 
-        public event FileSizeChangedEventHandler ErrorOccurred
+        public event FileSizeChangedEventHandler FileSizeChanged
         {
             add
             {
-                var current = errorOccurred;
+                var current = fileSizeChanged;
                 FileSizeChangedEventHandler previous;
                 do
                 {
                     previous = current;
                     var combined = (FileSizeChangedEventHandler)Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref errorOccurred, combined, previous);
+                    current = Interlocked.CompareExchange(ref fileSizeChanged, combined, previous);
                 } while (current != previous);
             }
             remove
             {
-                var current = errorOccurred;
+                var current = fileSizeChanged;
                 FileSizeChangedEventHandler previous;
                 do
                 {
                     previous = current;
                     var combined = (FileSizeChangedEventHandler)Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref errorOccurred, combined, previous);
+                    current = Interlocked.CompareExchange(ref fileSizeChanged, combined, previous);
                 } while (current != previous);
             }
         }
