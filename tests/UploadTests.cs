@@ -110,10 +110,10 @@ namespace MailImporter.Tests
             Assert.Equal(1, CountOnServer("INBOX" + separator + folderName));
             Assert.Equal(1, CountOnServer("INBOX" + separator + folderName + separator + "sub"));
             var folderTexts = events.FindAll(e => ((CompressionProgress)e.UserState).FileName == folder)
-                .ConvertAll(e => ((CompressionProgress)e.UserState).CompressorName);
+                .ConvertAll(e => ((CompressionProgress)e.UserState).Status);
             Assert.Equal(new[] { Status(50, 1, 2), Status(100, 2, 2), Status(100, 2, 2) }, folderTexts);
             var singleEvent = events.FindLast(e => ((CompressionProgress)e.UserState).FileName == single);
-            Assert.Equal(Status(100, 1, 1), ((CompressionProgress)singleEvent.UserState).CompressorName);
+            Assert.Equal(Status(100, 1, 1), ((CompressionProgress)singleEvent.UserState).Status);
         }
 
         [Fact]

@@ -162,7 +162,7 @@ namespace MBOXtractor
         private void ShowProgress(ProgressChangedEventArgs e)
         {
             progress.Value = e.ProgressPercentage;
-            status.Text = ((CompressionProgress)e.UserState).CompressorName;
+            status.Text = ((CompressionProgress)e.UserState).Status;
         }
 
         private void SetRunning(bool running, string text)

@@ -1,17 +1,17 @@
 namespace MBOXtractor.Compressors
 {
     /// <summary>
-    /// The state of a progress event: the status text in CompressorName and the path in FileName.
+    /// The state of a progress event: the status text in Status and the path in FileName.
     /// </summary>
     internal class CompressionProgress
     {
-        private string compressorName;
+        private string status;
         private string fileName;
 
-        public string CompressorName
+        public string Status
         {
-            get { return compressorName; }
-            set { compressorName = value; }
+            get { return status; }
+            set { status = value; }
         }
 
         public string FileName

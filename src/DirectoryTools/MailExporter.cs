@@ -570,7 +570,7 @@ namespace DirectoryTools
                             OnProgressChanged((int)percent,
                                 //fileName
                                 path,
-                                //compressorName
+                                //status
                                 status);
                         }
                         catch
@@ -644,7 +644,7 @@ namespace DirectoryTools
                             OnProgressChanged((int)percent,
                                 //fileName
                                 path,
-                                //compressorName
+                                //status
                                 status);
                         }
                     }
@@ -680,7 +680,7 @@ namespace DirectoryTools
             OnProgressChanged(100,
                 //fileName
                 path,
-                //compressorName
+                //status
                 summary);
 
             return succeeded;
@@ -881,17 +881,17 @@ namespace DirectoryTools
         }
 
         /// <summary>
-        /// The status text travels in CompressorName and the source path in FileName.
+        /// The event's user state is a CompressionProgress with the status text and the source path.
         /// </summary>
         private void OnProgressChanged(int percent, string fileName,
-            string compressorName)
+            string status)
         {
             if (progressChanged != null)
             {
                 var handler = progressChanged;
                 var progress = new CompressionProgress
                 {
-                    CompressorName = compressorName,
+                    Status = status,
                     FileName = fileName
                 };
                 handler(this, new ProgressChangedEventArgs(percent, progress));
